@@ -8,7 +8,8 @@ using Xunit;
 
 namespace Tests
 {
-    // Each test puts a self-signed certificate with its private key into CurrentUser\My and takes it out again.
+    // Each test puts a self-signed certificate with its private key into CurrentUser\My and takes it out again
+    // (out of CurrentUser\Root too, where a test trusts it).
     public class FenraRioCoreTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
@@ -29,9 +30,12 @@ namespace Tests
 
         public void Dispose()
         {
-            using var store = new X509Store();
-            store.Open(OpenFlags.ReadWrite);
-            store.Remove(cert);
+            foreach (var name in new[] { StoreName.My, StoreName.Root })
+            {
+                using var store = new X509Store(name, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+            }
             Directory.Delete(dir, true);
         }
 
@@ -46,9 +50,15 @@ namespace Tests
         }
 
         [Fact]
-        public void SignatureIsValidUntilTheDocumentChanges()
+        public void SignatureIsValidWhenTrustedUntilTheDocumentChanges()
         {
             Assert.Equal(0, Run("-a", serial, "doc.p7s", "doc.txt").Code);
+            Assert.Equal(5, Run("-v", "doc.p7s", "doc.txt").Code);
+            using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                root.Open(OpenFlags.ReadWrite);
+                root.Add(X509CertificateLoader.LoadCertificate(cert.RawData));
+            }
             Assert.Equal(0, Run("-v", "doc.p7s", "doc.txt").Code);
             File.WriteAllText(Path.Combine(dir, "doc.txt"), "Договор 2");
             Assert.Equal(5, Run("-v", "doc.p7s", "doc.txt").Code);
@@ -76,6 +86,9 @@ namespace Tests
             cms.ComputeSignature(new CmsSigner(cert));
             File.WriteAllBytes(Path.Combine(dir, "attached.bin.p7s"), cms.Encode());
             Assert.Equal(0, Run("-e", "attached.bin.p7s", "_").Code);
+            Assert.Equal(doc, File.ReadAllBytes(Path.Combine(dir, "attached.bin")));
+            File.Delete(Path.Combine(dir, "attached.bin"));
+            Assert.Equal(0, Run("-e", "attached.bin.p7s").Code);
             Assert.Equal(doc, File.ReadAllBytes(Path.Combine(dir, "attached.bin")));
 
             Run("-a", serial, "doc.p7s", "doc.txt");

@@ -37,7 +37,7 @@ namespace FenraRio
                 switch (cmd.ToLower()[1])
                 {
                     case 'e':
-                        if (args.Length < 3)
+                        if (args.Length < 2)
                             return ERROR_INVALID_ARGS;
                         return ExtractDoc(GetArg(args, 1), GetArg(args, 2));
 
@@ -182,7 +182,7 @@ stampFile    Дополнительная информация о подписи
             SignedCms signedCms = LoadSingnatureFile(sgnFile, docFile);
             try
             {
-                signedCms.CheckSignature(true);
+                signedCms.CheckSignature(false);
                 return EXEC_OK;
             }
             catch (Exception ex)
