@@ -124,7 +124,7 @@ stampFile    Дополнительная информация о подписи
             return str;
         }
 
-        static SignedCms LoadSingnatureFile(string sgnFile, string docFile = "")
+        static SignedCms LoadSignatureFile(string sgnFile, string docFile = "")
         {
             try
             {
@@ -164,7 +164,7 @@ stampFile    Дополнительная информация о подписи
         //извлекает документ из подписанного файла 
         public static int ExtractDoc(string sgnFile, string docFile)
         {
-            SignedCms signedCms = LoadSingnatureFile(sgnFile);
+            SignedCms signedCms = LoadSignatureFile(sgnFile);
 
             if (docFile == "")
                 docFile = Path.GetDirectoryName(sgnFile) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(sgnFile);
@@ -179,7 +179,7 @@ stampFile    Дополнительная информация о подписи
         //Проверка подписи подписчика
         public static int ValidateSignature(string sgnFile, string docFile)
         {
-            SignedCms signedCms = LoadSingnatureFile(sgnFile, docFile);
+            SignedCms signedCms = LoadSignatureFile(sgnFile, docFile);
             try
             {
                 signedCms.CheckSignature(false);
@@ -196,7 +196,7 @@ stampFile    Дополнительная информация о подписи
         //Если в файле уже есть подпись с таким сертификатом - заменить её
         public static int AddSignature(string certSN, string sgnFile, string docFile, string stampFile)
         {
-            SignedCms signedCms = LoadSingnatureFile(sgnFile, docFile);
+            SignedCms signedCms = LoadSignatureFile(sgnFile, docFile);
 
             X509Certificate2 signerCert = null;
 
@@ -290,7 +290,7 @@ stampFile    Дополнительная информация о подписи
         //Удалить подпись
         public static int DelSignature(string certSN, string sgnFile)
         {
-            SignedCms signedCms = LoadSingnatureFile(sgnFile);
+            SignedCms signedCms = LoadSignatureFile(sgnFile);
             foreach (SignerInfo signer in signedCms.SignerInfos)
             {
                 if (CertificateName(signer.Certificate) == certSN)
@@ -311,7 +311,7 @@ stampFile    Дополнительная информация о подписи
 
             if (sgnFile != "")
             {
-                SignedCms signedCms = LoadSingnatureFile(sgnFile);
+                SignedCms signedCms = LoadSignatureFile(sgnFile);
                 foreach (SignerInfo signer in signedCms.SignerInfos)
                 {
                     if (CertificateName(signer.Certificate) == certSN)
@@ -480,7 +480,7 @@ stampFile    Дополнительная информация о подписи
         //Сохранить файл сертификатов и атрибутов подписи 
         public static int SaveSignatures(string xmlFile, string sgnFile)
         {
-            SignedCms signedCms = LoadSingnatureFile(sgnFile);
+            SignedCms signedCms = LoadSignatureFile(sgnFile);
             using (XmlWriter writer = XmlWriter.Create(xmlFile))
             {
                 writer.WriteStartElement("signers");
