@@ -156,7 +156,7 @@ stampFile    Дополнительная информация о подписи
             }
         }
 
-        private static string CertificateName(X509Certificate2 cert)
+        private static string CertificateSerial(X509Certificate2 cert)
         {
             return cert.SerialNumber;
         }
@@ -208,7 +208,7 @@ stampFile    Дополнительная информация о подписи
                 {
                     foreach (SignerInfo signerInfo in signedCms.SignerInfos)
                     {
-                        if (CertificateName(signerInfo.Certificate) == certSN)
+                        if (CertificateSerial(signerInfo.Certificate) == certSN)
                         {
                             signedCms.RemoveSignature(signerInfo);
                             break;
@@ -216,7 +216,7 @@ stampFile    Дополнительная информация о подписи
                     }
                     foreach (X509Certificate2 cert in store.Certificates)
                     {
-                        if (CertificateName(cert) == certSN)
+                        if (CertificateSerial(cert) == certSN)
                         {
                             signerCert = cert;
                             break;
@@ -293,7 +293,7 @@ stampFile    Дополнительная информация о подписи
             SignedCms signedCms = LoadSignatureFile(sgnFile);
             foreach (SignerInfo signer in signedCms.SignerInfos)
             {
-                if (CertificateName(signer.Certificate) == certSN)
+                if (CertificateSerial(signer.Certificate) == certSN)
                 {
                     signedCms.RemoveSignature(signer);
                     File.WriteAllBytes(sgnFile, signedCms.Encode());
@@ -314,7 +314,7 @@ stampFile    Дополнительная информация о подписи
                 SignedCms signedCms = LoadSignatureFile(sgnFile);
                 foreach (SignerInfo signer in signedCms.SignerInfos)
                 {
-                    if (CertificateName(signer.Certificate) == certSN)
+                    if (CertificateSerial(signer.Certificate) == certSN)
                     {
                         cert = signer.Certificate;
                         break;
@@ -328,7 +328,7 @@ stampFile    Дополнительная информация о подписи
                     store.Open(OpenFlags.ReadOnly);
                     foreach (X509Certificate2 item in store.Certificates)
                     {
-                        if (CertificateName(item) == certSN)
+                        if (CertificateSerial(item) == certSN)
                         {
                             cert = item;
                             break;
