@@ -22,12 +22,12 @@ namespace PdfConv
             string file = args[1];
             string mode = (args.Length > 2)? args[2]: "";
 
-            string ext1 = Path.GetExtension(pdfFile).ToLower();
+            string pdfExt = Path.GetExtension(pdfFile).ToLower();
             string ext = Path.GetExtension(file).ToLower();
 
             int result = ERROR;
 
-            if (ext1 == ".pdf")
+            if (pdfExt == ".pdf")
             {
                 PdfFocus c = new PdfFocus();
 
